@@ -37,11 +37,15 @@ static int fail(int code, const char *format, ...)
     return code;
 }
 
+static int started(void)
+{
+    return initialized ? ret_OK : fail(ret_NoInit, "MySensor_C is not initialized");
+}
+
 static int ready(void)
 {
-    if (!initialized) return fail(ret_NoInit, "MySensor_C is not initialized");
-    if (!connected) return fail(ret_NotConnected, "no sensor is connected");
-    return ret_OK;
+    int ret = started();
+    return ret != ret_OK || connected ? ret : fail(ret_NotConnected, "no sensor is connected");
 }
 
 static void to_utf8(const char16 *in, char *out, size_t size)
@@ -106,6 +110,13 @@ static int scan(const char *dir, int folders, const char *suffix, struct dirent 
     return scandir(dir, entries, keep, by_name);
 }
 
+/* As scan, in the sensor memory; a failure's code instead of -1. */
+static int scan_memory(int folders, const char *suffix, struct dirent ***entries)
+{
+    int count = scan(MEMORY, folders, suffix, entries);
+    return count >= 0 ? count : fail(ret_Exception, "cannot read the sensor memory %s: %s", MEMORY, strerror(errno));
+}
+
 static void drop(struct dirent **entries, int count)
 {
     for (int i = 0; i < count; ++i) free(entries[i]);
@@ -141,6 +152,14 @@ static int copy_all(const char *from, const char *to, struct dirent **entries, i
     return copied;
 }
 
+/* "." and the extension into suffix; ret_InvalidParameter when the extension is empty. */
+static int to_suffix(const char16 *pExtension, char *suffix, size_t size)
+{
+    suffix[0] = '.';
+    to_utf8(pExtension, suffix + 1, size - 1);
+    return suffix[1] ? ret_OK : fail(ret_InvalidParameter, "the extension is empty");
+}
+
 /* The last part of path, with trailing slashes cut off. */
 static char *base_name(char *path)
 {
@@ -158,7 +177,7 @@ int MySensor_Initialize(void)
 
 int MySensor_Deinitialize(void)
 {
-    if (!initialized) return fail(ret_NoInit, "MySensor_C is not initialized");
+    if (started() != ret_OK) return ret_NoInit;
     if (list_count >= 0) drop(list, list_count);
     list_count = -1;
     initialized = connected = 0;
@@ -168,7 +187,7 @@ int MySensor_Deinitialize(void)
 int MySensor_Connect_IP(unsigned char first, unsigned char second, unsigned char third,
                         unsigned char fourth, int port, int *serial)
 {
-    if (!initialized) return fail(ret_NoInit, "MySensor_C is not initialized");
+    if (started() != ret_OK) return ret_NoInit;
     if (port < 1 || port > 65535) return fail(ret_InvalidParameter, "port %d is out of range", port);
     if (first != 127)
         return fail(ret_NotConnected, "no sensor answers at %d.%d.%d.%d:%d", first, second, third, fourth, port);
@@ -181,7 +200,7 @@ int MySensor_Connect_IP(unsigned char first, unsigned char second, unsigned char
 
 int MySensor_Disconnect(void)
 {
-    if (!initialized) return fail(ret_NoInit, "MySensor_C is not initialized");
+    if (started() != ret_OK) return ret_NoInit;
     connected = 0;
     return ret_OK;
 }
@@ -198,8 +217,7 @@ int MySensor_GetSensorCount(void)
     struct dirent **entries;
     int ret = ready(), count;
     if (ret != ret_OK) return ret;
-    if ((count = scan(MEMORY, 1, "", &entries)) < 0)
-        return fail(ret_Exception, "cannot read the sensor memory %s: %s", MEMORY, strerror(errno));
+    if ((count = scan_memory(1, "", &entries)) < 0) return count;
     drop(entries, count);
     return count;
 }
@@ -209,8 +227,7 @@ int MySensor_GetSensorAt(int index, char16 *pSensor, int bufferSize)
     struct dirent **entries;
     int ret = ready(), count;
     if (ret != ret_OK) return ret;
-    if ((count = scan(MEMORY, 1, "", &entries)) < 0)
-        return fail(ret_Exception, "cannot read the sensor memory %s: %s", MEMORY, strerror(errno));
+    if ((count = scan_memory(1, "", &entries)) < 0) return count;
     if (index < 0 || index >= count)
         ret = fail(ret_IndexOutOfRange, "sensor index %d is out of range (%d sensors)", index, count);
     else
@@ -221,14 +238,11 @@ int MySensor_GetSensorAt(int index, char16 *pSensor, int bufferSize)
 
 int MySensor_CreateExtensionFileList(int patternType, const char16 *pExtension, int *fileCount, progress_fn progress)
 {
-    char suffix[1024] = ".";
+    char suffix[1024];
     struct dirent **entries;
     int ret = ready(), count;
-    if (ret != ret_OK) return ret;
-    to_utf8(pExtension, suffix + 1, sizeof suffix - 1);
-    if (!suffix[1]) return fail(ret_InvalidParameter, "the extension is empty");
-    if ((count = scan(MEMORY, 0, suffix, &entries)) < 0)
-        return fail(ret_Exception, "cannot read the sensor memory %s: %s", MEMORY, strerror(errno));
+    if (ret != ret_OK || (ret = to_suffix(pExtension, suffix, sizeof suffix)) != ret_OK) return ret;
+    if ((count = scan_memory(0, suffix, &entries)) < 0) return count;
     if (list_count >= 0) drop(list, list_count);
     list = entries;
     list_count = *fileCount = count;
@@ -252,18 +266,15 @@ int MySensor_GetExtensionFileListEntry(const char16 *pExtension, int index, char
 int MySensor_DownloadAllFilesExtension(int patternType, const char16 *pTargetDir, const char16 *pExtension,
                                        int *totalCount, int *downloadedCount, progress_fn progress)
 {
-    char target[4096], suffix[1024] = ".";
+    char target[4096], suffix[1024];
     struct dirent **entries;
     struct stat st;
     int ret = ready(), count;
-    if (ret != ret_OK) return ret;
+    if (ret != ret_OK || (ret = to_suffix(pExtension, suffix, sizeof suffix)) != ret_OK) return ret;
     to_utf8(pTargetDir, target, sizeof target);
-    to_utf8(pExtension, suffix + 1, sizeof suffix - 1);
-    if (!suffix[1]) return fail(ret_InvalidParameter, "the extension is empty");
     if (stat(target, &st) || !S_ISDIR(st.st_mode))
         return fail(ret_FileDoesNotExist, "folder %s does not exist", target);
-    if ((count = scan(MEMORY, 0, suffix, &entries)) < 0)
-        return fail(ret_Exception, "cannot read the sensor memory %s: %s", MEMORY, strerror(errno));
+    if ((count = scan_memory(0, suffix, &entries)) < 0) return count;
     *totalCount = count;
     *downloadedCount = copy_all(MEMORY, target, entries, count, progress);
     drop(entries, count);
