@@ -105,8 +105,7 @@ namespace MySensor_DotNET
                         {
                             if (pBuffer[i] != '\0')
                             {
-                                Char val = pBuffer[i];
-                                sensor += val.ToString();
+                                sensor += pBuffer[i];
                             }
                             else
                                 break;
@@ -218,8 +217,7 @@ namespace MySensor_DotNET
                             {
                                 if (pBuffer[i] != '\0')
                                 {
-                                    Char val = pBuffer[i];
-                                    fileName += val.ToString();
+                                    fileName += pBuffer[i];
                                 }
                                 else
                                     break;
@@ -387,8 +385,7 @@ namespace MySensor_DotNET
                     {
                         if (pBuffer[i] != '\0')
                         {
-                            Char val = pBuffer[i];
-                            lastErrorMessage += val.ToString();
+                            lastErrorMessage += pBuffer[i];
                         }
                         else
                             break;
