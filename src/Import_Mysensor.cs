@@ -367,8 +367,8 @@ namespace MySensor_DotNET
             char[] szBuffer = new char[ErrorStrMaxLength];
             for (int i = 0; i < ErrorStrMaxLength; ++i) szBuffer[i] = '\0';
 
-            // Overwritten by the native call, so the 1 is never returned.
-            int ret = 1;
+            // Overwritten by the native call, so ret_OK is never returned.
+            int ret = (int)Defines_MySensor.MySensor_RetValue.ret_OK;
 
             fixed (char* pBuffer = &szBuffer[0])
             {
